@@ -5,6 +5,8 @@ using UnityEngine;
 using MelonLoader;
 using RigManager = Il2CppSLZ.Marrow.RigManager;
 
+[assembly: MelonInfo(typeof(ThirdPerson.ThirdPersonMod), "ThirdPerson", "1.0.0", "Dalreno")]
+
 namespace ThirdPerson
 {
     public class ThirdPersonMod : MelonMod
